@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Threading;
 using Gdk;
 using FSpot.Utils;
 
@@ -30,5 +31,7 @@ public class UndoCacheExample {
 			Console.WriteLine ("Undo information left for {0}: {1}", uri, cache.ContainsUndoInformationFor (uri));
 		}
 		cache.Dispose ();
+		// The cache closes its temporary files in the background: let it finish before exiting
+		Thread.Sleep (1000);
 	}
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Gdk;
 using NUnit.Framework;
-using FSpot.Utils;
 
 namespace FSpot.Utils.Tests {
 	[TestFixture]

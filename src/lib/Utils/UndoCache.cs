@@ -5,7 +5,6 @@ using System.Threading;
 using Gdk;
 using Cms;
 using FSpot;
-using FSpot.Utils;
 
 namespace FSpot.Utils {
 	public class UndoStateChangedArgs : EventArgs {
